@@ -9,8 +9,8 @@ using System.Threading;
 namespace Belrolix.Application.MovieSplitter.Server
 {
     /// <summary>
-    /// Ordering compares the remote IP address bytes, and for addresses of different lengths the
-    /// longer one sorts first.
+    /// Ordering compares the remote IP address bytes in ascending order, and for addresses of
+    /// different lengths the shorter one sorts first.
     /// </summary>
     internal sealed class NetworkClient : IDisposable, IComparable<NetworkClient>
     {
@@ -152,9 +152,8 @@ namespace Belrolix.Application.MovieSplitter.Server
             {
                 for (int i = 0; i < this.ipAddressByte.Length; i++)
                 {
-                    // A positive result when other's byte is larger makes this an inverted byte
-                    // order.
-                    int num = other.ipAddressByte[i] - this.ipAddressByte[i];
+                    // A positive result when this byte is larger sorts this after other.
+                    int num = this.ipAddressByte[i] - other.ipAddressByte[i];
                     if (num != 0)
                     {
                         return num;  // 値が違うところを見つけた場合

@@ -155,12 +155,12 @@ namespace Belrolix.Application.MovieSplitter.Server
 				ListViewItem lvi = this.listViewMain.Items[i];
 				FilePathAndName fpan = (FilePathAndName)lvi.Tag;
 				lvi.Text = fpan.ToString();
-				// The open state wins over the cannot-open state, so a file that fails to play but
-				// is current still shows blue.
-				if ( fpan.FileOpen )
-					lvi.ForeColor = OpenFileColor;
-				else if ( !fpan.FileCanOpen )
+				// The cannot-open state wins over the open state, so a file that fails to play shows
+				// red even while it is current.
+				if ( !fpan.FileCanOpen )
 					lvi.ForeColor = CannotOpenFileColor;
+				else if ( fpan.FileOpen )
+					lvi.ForeColor = OpenFileColor;
 				else
 					lvi.ForeColor = NormalColor;
 			}

@@ -24,8 +24,8 @@ namespace Belrolix.Etc.Drawing
                 Type safeNativeMethods = Type.GetType("System.Drawing.SafeNativeMethods, System.Drawing, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
                 Type gdip = safeNativeMethods.GetNestedType("Gdip", BindingFlags.NonPublic);
                 Gdip_GdipDisposeImage = gdip.GetMethod("GdipDisposeImage", BindingFlags.NonPublic | BindingFlags.Static);
-                // Set last, so the native path is used only when every reflected member resolved.
-                fastCall = true;
+                // The native path is used only when every reflected member resolved.
+                fastCall = Image_nativeImage != null && Bitmap_FromGDIplus != null && Gdip_GdipDisposeImage != null;
             }
             catch (NullReferenceException)
             {
