@@ -38,17 +38,25 @@ namespace Belrolix.Application.MovieSplitter
 		{
 			try
 			{
-				while ( !receiver.Receive( stream ) )
+				try
 				{
-					Image image = receiver.GetImage();
-					if ( image != null )
-						this.Invoke( new Action<Image>( ShowImage ), image );
+					while ( !receiver.Receive( stream ) )
+					{
+						Image image = receiver.GetImage();
+						if ( image != null )
+							this.Invoke( new Action<Image>( ShowImage ), image );
+					}
 				}
+				catch ( IOException )
+				{
+					// 接続が切れた
+				}
+				this.BeginInvoke( new MethodInvoker( Close ) );
 			}
-			catch ( IOException )
+			catch ( InvalidOperationException )
 			{
+				// ウィンドウが先に閉じられた (ObjectDisposedException を含む)
 			}
-			this.BeginInvoke( new MethodInvoker( Close ) );
 		}
 
 		void ShowImage( Image image )

@@ -31,7 +31,6 @@ namespace DirectShowLib
     /// <summary>
     /// メディアタイプです。formatPtr は <see cref="DsUtils.FreeAMMediaType"/> で解放します。
     /// </summary>
-    [StructLayout(LayoutKind.Sequential)]
     public class AMMediaType
     {
         public Guid majorType;
