@@ -71,6 +71,7 @@ namespace Belrolix.Application.MovieSplitter.Tests
                 Form1 second = new Form1();
                 second.Show();
                 Assert.Contains("ERRER:サーバーを開始できませんでした。", second.textBoxLog.Text);
+                Assert.Contains("ERRER:多重起動の可能性があります。", second.textBoxLog.Text);
                 Assert.True(second.textBoxLog.Enabled);
                 Assert.False(second.buttonPlay.Enabled);
                 Assert.False(second.videoFileListControl.Enabled);
@@ -238,6 +239,7 @@ namespace Belrolix.Application.MovieSplitter.Tests
         [Fact]
         public void ChosenImageFormatIsUsedForTiles()
         {
+            MainData.SetImageEncoder(ImageFormat.Png);
             using (ServerWindow server = new ServerWindow())
             {
                 TileClient client = server.Connect();
