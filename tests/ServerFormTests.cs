@@ -59,6 +59,15 @@ namespace Belrolix.Application.MovieSplitter.Tests
             Assert.False(client.HasData);
         }
 
+        /// <summary>二つのクライアントを順に接続し、quad.gif を PNG で再生します。</summary>
+        static TileClient[] PlayQuadToTwo(ServerWindow server, string firstAddress = "127.0.0.1", string secondAddress = "127.0.0.1")
+        {
+            TileClient[] clients = { server.Connect(firstAddress), server.Connect(secondAddress) };
+            server.SelectFormat(ImageFormat.Png);
+            server.Play(Quad);
+            return clients;
+        }
+
         /// <summary>ジョブ 1: 開始してアドレスをログに出す。二つ目のサーバーはログ以外使えない。</summary>
         [Fact]
         public void StartLogsAddressesAndSecondServerIsLeftWithLogOnly()
@@ -184,16 +193,13 @@ namespace Belrolix.Application.MovieSplitter.Tests
         {
             using (ServerWindow server = new ServerWindow())
             {
-                TileClient first = server.Connect();
-                TileClient second = server.Connect();
-                server.SelectFormat(ImageFormat.Png);
-                server.Play(Quad);
-                using (Bitmap tile = first.WaitTile(t => true))
+                TileClient[] clients = PlayQuadToTwo(server);
+                using (Bitmap tile = clients[0].WaitTile(t => true))
                     Assert.False(HasBlue(tile));
 
                 server.Form.checkBoxNumber.Checked = true;
-                first.WaitTile(HasBlue).Dispose();
-                second.WaitTile(HasBlue).Dispose();
+                clients[0].WaitTile(HasBlue).Dispose();
+                clients[1].WaitTile(HasBlue).Dispose();
             }
         }
 
@@ -203,17 +209,14 @@ namespace Belrolix.Application.MovieSplitter.Tests
         {
             using (ServerWindow server = new ServerWindow())
             {
-                TileClient first = server.Connect();
-                TileClient second = server.Connect();
-                server.SelectFormat(ImageFormat.Png);
-                server.Play(Quad);
-                first.WaitColor(Color.Red);
+                TileClient[] clients = PlayQuadToTwo(server);
+                clients[0].WaitColor(Color.Red);
 
                 Button[] buttons = server.Form.clientPositionChangeControl.Controls.OfType<Button>().OrderBy(b => b.Text).ToArray();
                 buttons[0].PerformClick();
                 buttons[1].PerformClick();
-                first.WaitColor(Color.Lime);
-                second.WaitColor(Color.Red);
+                clients[0].WaitColor(Color.Lime);
+                clients[1].WaitColor(Color.Red);
             }
         }
 
@@ -223,15 +226,12 @@ namespace Belrolix.Application.MovieSplitter.Tests
         {
             using (ServerWindow server = new ServerWindow())
             {
-                TileClient three = server.Connect("127.0.0.3");
-                TileClient two = server.Connect("127.0.0.2");
-                server.SelectFormat(ImageFormat.Png);
-                server.Play(Quad);
-                three.WaitColor(Color.Red);
+                TileClient[] clients = PlayQuadToTwo(server, "127.0.0.3", "127.0.0.2");
+                clients[0].WaitColor(Color.Red);
 
                 server.Form.buttonSort.PerformClick();
-                two.WaitColor(Color.Red);
-                three.WaitColor(Color.Lime);
+                clients[1].WaitColor(Color.Red);
+                clients[0].WaitColor(Color.Lime);
             }
         }
 

@@ -157,10 +157,6 @@ namespace Belrolix.Application.MovieSplitter
 			}
 			set
 			{
-				if (value < _length)
-				{
-					throw new ArgumentOutOfRangeException("value");
-				}
 				byte[] buffer = new byte[value];
 				Buffer.BlockCopy(_buffer, 0, buffer, 0, _length);
 				_buffer = buffer;
