@@ -132,20 +132,25 @@ namespace DirectShowLib
             {
                 start = position;
             }
+            double interval = FileSource.DefaultDelay / 100.0;
             for (int i = 0; i < source.FrameCount; i++)
             {
-                if (source.GetStartTime(i + 1) <= start)
+                // 動画のストリームと同じく、表示中のフレームを一定の間隔で繰り返し渡します。
+                for (double time = source.GetStartTime(i); time < source.GetStartTime(i + 1); time += interval)
                 {
-                    continue;
-                }
-                if (!WaitUntil(clock, source.GetStartTime(i) - start))
-                {
-                    return;
-                }
-                source.Deliver(i);
-                lock (sync)
-                {
-                    position = Math.Max(start, source.GetStartTime(i));
+                    if (Math.Min(time + interval, source.GetStartTime(i + 1)) <= start)
+                    {
+                        continue;
+                    }
+                    if (!WaitUntil(clock, time - start))
+                    {
+                        return;
+                    }
+                    source.Deliver(i, time);
+                    lock (sync)
+                    {
+                        position = Math.Max(start, time);
+                    }
                 }
             }
             if (WaitUntil(clock, source.GetStartTime(source.FrameCount) - start))

@@ -151,8 +151,8 @@ namespace DirectShowLib
         /// <summary>GIF のフレーム遅延時間 (1/100 秒) のプロパティ</summary>
         private const int PropertyTagFrameDelay = 0x5100;
 
-        /// <summary>遅延時間を持たないフレームの長さ (1/100 秒)</summary>
-        private const int DefaultDelay = 10;
+        /// <summary>遅延時間を持たないフレームの長さで、同じフレームを繰り返し渡す間隔です (1/100 秒)</summary>
+        internal const int DefaultDelay = 10;
 
         private readonly Bitmap image;
         private readonly bool animated;
@@ -205,9 +205,9 @@ namespace DirectShowLib
         }
 
         /// <summary>
-        /// index 番目のフレームをデコードして下流へ渡します。
+        /// index 番目のフレームをデコードし、time 秒のサンプルとして下流へ渡します。
         /// </summary>
-        internal void Deliver(int index)
+        internal void Deliver(int index, double time)
         {
             if (animated)
             {
@@ -230,7 +230,7 @@ namespace DirectShowLib
             GCHandle handle = GCHandle.Alloc(dib, GCHandleType.Pinned);
             try
             {
-                Send(startTimes[index], handle.AddrOfPinnedObject(), dib.Length);
+                Send(time, handle.AddrOfPinnedObject(), dib.Length);
             }
             finally
             {
