@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using Belrolix.Application.MovieSplitter.Server;
 using Xunit;
 
@@ -34,6 +35,17 @@ namespace Belrolix.Application.MovieSplitter.Tests
                 Assert.Equal(Color.Blue.ToArgb(), bitmap.GetPixel(4, 2).ToArgb());
                 Assert.Equal(Color.Black.ToArgb(), bitmap.GetPixel(2, 1).ToArgb());
             }
+        }
+
+        /// <summary>ジョブ 12: 作ったばかりの MyMemoryStream に書いたデータは、ヘッダの後ろに入る。</summary>
+        [Fact]
+        public void NewStreamKeepsDataBehindItsHeader()
+        {
+            MyMemoryStream stream = new MyMemoryStream(16);
+            stream.Write(new byte[] { 1, 2, 3, 4, 5 }, 0, 5);
+            stream.WriteHeader();
+            Assert.Equal(5, stream.Length);
+            Assert.Equal(new byte[] { 5, 0, 0, 0, 1, 2, 3, 4, 5 }, stream.GetBuffer().Take(9));
         }
     }
 }

@@ -121,7 +121,7 @@ namespace Belrolix.Application.MovieSplitter.Tests
                 Activate(server, 0);
                 client.WaitColor(Color.Red);
 
-                // quad.gif は最後の 0.25 秒に何フレームもあり、終了が何度も通知される。
+                // quad.gif は最後の 0.25 秒に何フレームもあるが、終了の通知は一度だけ。
                 // その間 UI スレッドを止めておき、通知をすべてためる
                 Thread.Sleep(600);
                 Assert.True(Ui.Pump(() => Loads(server, Long) == 1));

@@ -58,7 +58,6 @@ namespace Belrolix.Application.MovieSplitter.Server
 					bufferAllCount--;
 					
 				}
-				// Bitmaps put back after Dispose has run would be enqueued on a null queue.
 				bufferAllCount++;
 			}
 
@@ -71,10 +70,20 @@ namespace Belrolix.Application.MovieSplitter.Server
 		/// <param name="value"></param>
 		public void ReleaseBuffer( Bitmap value )
 		{
-			lock ( bufferQueue )
+			// Dispose の後に返されたバッファは、プールに戻さず破棄します。
+			Queue<Bitmap> queue = bufferQueue;
+			if ( queue != null )
 			{
-				bufferQueue.Enqueue( value );
+				lock ( queue )
+				{
+					if ( bufferQueue != null )
+					{
+						queue.Enqueue( value );
+						return;
+					}
+				}
 			}
+			value.Dispose();
 		}
 
 		/// <summary>

@@ -195,9 +195,10 @@ namespace Belrolix.Application.MovieSplitter.Server
             {
                 IntPtr readPtr = (IntPtr)(offset + src.realStride * i);
                 Marshal.Copy(readPtr, buf, 0, width);
-                // Destination rows are written at ptr + stride*i, so only the pixel bytes are
-                // copied and the padding at the end of each row is left as it was.
-                Marshal.Copy(buf, 0, (IntPtr)((Int64)(IntPtr)this.ptr + this.stride * i), width);
+                // Destination rows are written at realPtr + realStride*i, in the same row order as
+                // src, so only the pixel bytes are copied and the padding at the end of each row is
+                // left as it was.
+                Marshal.Copy(buf, 0, (IntPtr)((Int64)(IntPtr)this.realPtr + this.realStride * i), width);
             }
         }
 

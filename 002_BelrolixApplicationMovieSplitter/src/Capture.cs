@@ -373,9 +373,11 @@ namespace Belrolix.Application.MovieSplitter.Server
                 if (this.VideoEndingEvent != null)
                 {
                     // A frame within 0.25 s of the stop time counts as the end, because the last
-                    // sample time may never reach m_endTime exactly.
-                    if (SampleTime >= this.m_endTime - 0.25)//動画終了かの判定
+                    // sample time may never reach m_endTime exactly. Only the first such frame
+                    // raises the end, until SeekToHead rewinds.
+                    if (SampleTime >= this.m_endTime - 0.25 && !this.endEventQueued)//動画終了かの判定
                     {
+                        this.endEventQueued = true;
                         // The end event is raised on the thread pool so that handlers which stop
                         // the graph do not block the streaming thread.
                         ThreadPool.QueueUserWorkItem(new WaitCallback(this.VideoEndingEventQueueCall));
@@ -428,6 +430,7 @@ namespace Belrolix.Application.MovieSplitter.Server
                 int hr = mediaPosition.put_CurrentPosition(0);
                 DsError.ThrowExceptionForHR(hr);
                 this.firstCallBufferCB = true;
+                this.endEventQueued = false;
             }
         }
 
@@ -447,6 +450,8 @@ namespace Belrolix.Application.MovieSplitter.Server
 
         public void Dispose()
         {
+            if (m_renderControl != null)
+                m_renderControl.SizeChanged -= new EventHandler(m_renderControl_SizeChanged);
             CloseInterfaces();
             GC.SuppressFinalize(this);
         }
@@ -475,5 +480,10 @@ namespace Belrolix.Application.MovieSplitter.Server
         /// 1回目のバッファ取得かの判定。最初の呼び出しでスレッドの優先度を上げる
         /// </summary>
         private bool firstCallBufferCB;
+
+        /// <summary>
+        /// 終了イベントをすでに発行したかどうか。先頭に戻るまで二度目は発行しない
+        /// </summary>
+        private bool endEventQueued;
     }
 }

@@ -83,6 +83,7 @@ namespace Belrolix.Application.MovieSplitter.Server
 			// リセット
 
 			select = ButtonNotSelected;
+			this.ResumeLayout( false );
 		}
 
 		/// <summary>

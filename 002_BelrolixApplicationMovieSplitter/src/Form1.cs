@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Threading;
 using System.Windows.Forms;
 
 namespace Belrolix.Application.MovieSplitter.Server
@@ -14,11 +13,6 @@ namespace Belrolix.Application.MovieSplitter.Server
 	{
 		SplitterEngine engine;
 		MainData mainData;
-
-		/// <summary>
-		/// 動画の終了を処理中なら 1 です。一度の終了で何度も通知されるため、最初の一回だけ処理します。
-		/// </summary>
-		int endingHandling;
 
 		internal VideoFileListControl videoFileListControl;
 		internal ClientPositionChangeControl clientPositionChangeControl;
@@ -119,8 +113,7 @@ namespace Belrolix.Application.MovieSplitter.Server
 
 		void engine_VideoEndingEvent( object sender, EventArgs e )
 		{
-			if ( Interlocked.Exchange( ref endingHandling, 1 ) == 0 )
-				this.BeginInvoke( new MethodInvoker( PlayNextFile ) );
+			this.BeginInvoke( new MethodInvoker( PlayNextFile ) );
 		}
 
 		void PlayNextFile()
@@ -129,7 +122,6 @@ namespace Belrolix.Application.MovieSplitter.Server
 			if ( file != null )
 				OpenAndPlay( file );
 			this.videoFileListControl.UpdateListView();
-			endingHandling = 0;
 		}
 
 		void buttonPlay_Click( object sender, EventArgs e )

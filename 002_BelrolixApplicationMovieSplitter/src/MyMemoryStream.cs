@@ -52,11 +52,12 @@ namespace Belrolix.Application.MovieSplitter.Server
 			// バッファの初期化
 			_buffer = new byte[capacity + HeadSize];
 			// The first HeadSize bytes are reserved for the length prefix, so data writes start at
-			// offset HeadSize.
-			_capacity = capacity;
+			// offset HeadSize. _capacity is the raw size of the buffer, header included.
+			_capacity = _buffer.Length;
 			// Position, Length and Capacity are all reported relative to this origin, so Position
 			// 0 maps to buffer index 4.
 			_origin = HeadSize;
+			_position = _length = _origin;
 			_isOpen = true;
 		}
 

@@ -140,7 +140,9 @@ namespace Belrolix.Application.MovieSplitter.Server
         {
             if (this.Client != null)
             {
-                this.Client.GetStream().Close();
+                // GetStream throws once the connection has closed or dropped.
+                if (this.Client.Connected)
+                    this.Client.GetStream().Close();
                 this.Client.Close();
             }
         }

@@ -306,6 +306,9 @@ namespace Belrolix.Application.MovieSplitter.Server
             {
                 if (numFunt == null || numFunt.Height != w / fontHeightRate)
                 {
+                    if (numFunt != null)
+                        numFunt.Dispose();
+
                     numFunt = new Font(SystemFonts.CaptionFont.FontFamily, w / fontHeightRate);
                 }
             }
@@ -408,6 +411,8 @@ namespace Belrolix.Application.MovieSplitter.Server
 
                 Thread.Sleep(0);
             }
+            if (bitmap != null)
+                bitmap.Dispose();
         }
 
         public void SetScreenCapureRect(Rectangle rect)

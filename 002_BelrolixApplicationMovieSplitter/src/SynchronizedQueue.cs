@@ -20,12 +20,8 @@ namespace Belrolix.Application.MovieSplitter.Server
             {
                 _queue.Enqueue(value);
 
-                // Pulse only when going from empty to one item; waiters that missed it are woken
-                // only when the queue becomes empty and then gets one item again.
-                if(Count == 1)
-                {
-                    Monitor.Pulse(_queue);
-                }
+                // Every item wakes one waiter, so no item is left queued while a consumer waits.
+                Monitor.Pulse(_queue);
             }
             finally
             {

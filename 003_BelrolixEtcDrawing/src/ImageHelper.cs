@@ -80,7 +80,7 @@ namespace Belrolix.Etc.Drawing
             {
                 // The bitmap is not yet owned by a managed wrapper, so it has to be released here
                 // or the native image leaks.
-                Gdip_GdipDisposeImage.Invoke(null, new object[] { bitmap });
+                Gdip_GdipDisposeImage.Invoke(null, new object[] { new HandleRef(null, bitmap) });
                 throw GdiPlusMethods.StatusException(status);
             }
             // Wraps the native handle in a Bitmap, which takes ownership and disposes it later.
