@@ -75,7 +75,7 @@ namespace Belrolix.Application.MovieSplitter
 				{
 					// Keeps twice the incoming size. For example, with capacity 4096, a size of
 					// 100 is below 204.8, so capacity becomes 200.
-					buffer.Capacity = (int)(size * 2);// バッファを縮小する
+					buffer.Capacity = size * 2;// バッファを縮小する
 				}
 
 				int offset = 0;
@@ -113,12 +113,10 @@ namespace Belrolix.Application.MovieSplitter
 		{
 			try
 			{
-				System.IO.Stream newStream = buffer;
-
 				// Rewinds the stream so the image decoder starts at the first received byte.
-				newStream.Seek(0, System.IO.SeekOrigin.Begin);
+				buffer.Seek(0, System.IO.SeekOrigin.Begin);
 
-				return ImageHelper.LoadImage((DirectCopyStream)newStream);
+				return ImageHelper.LoadImage(buffer);
 			}
 			catch (ArgumentException)
 			{

@@ -98,7 +98,7 @@ namespace Belrolix.Application.MovieSplitter.Server
                 this.stride = -this.realStride;
                 // For example, with Height 480 and stride -1920, ptr = realPtr - 479*1920, which
                 // is the start of the last stored row.
-                this.ptr = (IntPtr)((Int64)(IntPtr)this.realPtr + (this.Height - 1) * this.realStride);
+                this.ptr = (IntPtr)((Int64)this.realPtr + (this.Height - 1) * this.realStride);
             }
             else
             {
@@ -131,7 +131,7 @@ namespace Belrolix.Application.MovieSplitter.Server
             if (this.realStride < 0)
             {
                 this.stride = -this.realStride;
-                this.ptr = (IntPtr)((Int64)(IntPtr)this.realPtr + (height - 1) * this.realStride);
+                this.ptr = (IntPtr)((Int64)this.realPtr + (height - 1) * this.realStride);
             }
             else
             {
@@ -189,7 +189,7 @@ namespace Belrolix.Application.MovieSplitter.Server
             int width = this.OneLineDataLength;
             // The source address uses src.realStride, so y counts rows in src's own storage order,
             // not in ptr order.
-            long offset = (Int64)(IntPtr)src.realPtr + src.realStride * y + x * 3;
+            long offset = (Int64)src.realPtr + src.realStride * y + x * 3;
 
             for (int i = 0; i < this.Height; i++)
             {
@@ -198,7 +198,7 @@ namespace Belrolix.Application.MovieSplitter.Server
                 // Destination rows are written at realPtr + realStride*i, in the same row order as
                 // src, so only the pixel bytes are copied and the padding at the end of each row is
                 // left as it was.
-                Marshal.Copy(buf, 0, (IntPtr)((Int64)(IntPtr)this.realPtr + this.realStride * i), width);
+                Marshal.Copy(buf, 0, (IntPtr)((Int64)this.realPtr + this.realStride * i), width);
             }
         }
 

@@ -185,7 +185,7 @@ namespace Belrolix.Application.MovieSplitter.Server
                     hr = videoWindow.put_WindowStyle(WindowStyle.Child | WindowStyle.ClipSiblings | WindowStyle.ClipChildren);
                     DsError.ThrowExceptionForHR(hr);
 
-                    hr = videoWindow.put_Visible((OABool)OABool.True);
+                    hr = videoWindow.put_Visible(OABool.True);
                     DsError.ThrowExceptionForHR(hr);
 
                     Rectangle rc = m_renderControl.ClientRectangle;

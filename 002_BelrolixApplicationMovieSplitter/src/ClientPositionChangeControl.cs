@@ -39,8 +39,7 @@ namespace Belrolix.Application.MovieSplitter.Server
 			if ( buttons != null )
 			{
 				for ( int k = 0; k < buttons.Length; k++ )
-					using ( buttons[k] )
-						;
+					buttons[k].Dispose();
 			}
 			// With zero clients the array is empty and only a notice label is shown.
 			buttons = new Button[count];

@@ -61,14 +61,7 @@ namespace Belrolix.Application.MovieSplitter.Server
 			NonUseBitmap = new BitmapBuffer();
 
 			// listener
-			byte[] buf;
-			{
-				// Four zero bytes give the IPv4 any-address, so the server listens on all
-				// interfaces.
-				byte[] empty = new byte[4];
-				buf = empty;
-			}
-			listener = new TcpListener( new IPAddress( buf ), portNumber );
+			listener = new TcpListener( IPAddress.Any, portNumber );
 			listener.Start();
 			clientList = new List<NetworkClient>();
 			Clients = clientList.ToArray();
@@ -212,11 +205,7 @@ namespace Belrolix.Application.MovieSplitter.Server
 				// from clients that have already gone are ignored.
 				for ( int i = 0; i < clientList.Count; i++ )
 				{
-					byte[] cmdbuf;
-					{
-						byte[] b = new byte[8];
-						cmdbuf = b;
-					}
+					byte[] cmdbuf = new byte[8];
 					using ( NetworkClient client = clientList[i] )
 					{
 						try

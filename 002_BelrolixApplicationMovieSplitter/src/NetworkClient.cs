@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Net;
@@ -65,11 +64,9 @@ namespace Belrolix.Application.MovieSplitter.Server
             // even before a worker picks the frame up.
             Interlocked.Increment(ref this.sendingFrameCount);
 
-            Stopwatch watch = Stopwatch.StartNew();
             // The bitmap is owned by the queued work from here on; innerSendImage hands it back to
             // the server on every path.
             this.Server.EnqueueSendImage(this.innerSendImageCallback, bitmap);
-            watch.Stop();
         }
 
         public void SendImageDirect(Image bitmap)
