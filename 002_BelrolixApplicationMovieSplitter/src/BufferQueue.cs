@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Threading;
 
 namespace Belrolix.Application.MovieSplitter.Server
 {
@@ -13,9 +12,7 @@ namespace Belrolix.Application.MovieSplitter.Server
 
         public T GetBuffer()
         {
-            Monitor.Enter(this.bufferQueue);
-
-            try
+            lock (this.bufferQueue)
             {
                 // An item handed back through ReleaseBuffer is reused before a new one is built.
                 if (this.bufferQueue.Count != 0)
@@ -26,10 +23,6 @@ namespace Belrolix.Application.MovieSplitter.Server
                 // Counts only the items created here; items in use are not tracked.
                 this.bufferAllCount++;
             }
-            finally
-            {
-                Monitor.Exit(this.bufferQueue);
-            }
 
             // The new T() runs outside the lock so that construction does not block other callers.
             return new T();
@@ -37,15 +30,9 @@ namespace Belrolix.Application.MovieSplitter.Server
 
         public void ReleaseBuffer(T value)
         {
-            Monitor.Enter(this.bufferQueue);
-
-            try
+            lock (this.bufferQueue)
             {
                 this.bufferQueue.Enqueue(value);
-            }
-            finally
-            {
-                Monitor.Exit(this.bufferQueue);
             }
         }
 

@@ -14,28 +14,18 @@ namespace Belrolix.Application.MovieSplitter.Server
 
         public void Enqueue(T value)
         {
-            Monitor.Enter(this._queue);
-
-            try
+            lock (this._queue)
             {
                 _queue.Enqueue(value);
 
                 // Every item wakes one waiter, so no item is left queued while a consumer waits.
                 Monitor.Pulse(_queue);
             }
-            finally
-            {
-                Monitor.Exit(this._queue);
-            }
         }
 
         public T WaitDeqeue()
         {
-            T result;
-
-            Monitor.Enter(this._queue);
-
-            try
+            lock (this._queue)
             {
                 // The loop tests Count again after waking, because another consumer may have taken
                 // the item first.
@@ -48,14 +38,8 @@ namespace Belrolix.Application.MovieSplitter.Server
                     }
                 }
 
-                result = _queue.Dequeue();
+                return _queue.Dequeue();
             }
-            finally
-            {
-                Monitor.Exit(this._queue);
-            }
-
-            return result;
         }
 
         /// <summary>
@@ -68,15 +52,9 @@ namespace Belrolix.Application.MovieSplitter.Server
 
         public void Clear()
         {
-            Monitor.Enter(this._queue);
-
-            try
+            lock (this._queue)
             {
                 _queue.Clear();
-            }
-            finally
-            {
-                Monitor.Exit(this._queue);
             }
         }
 
