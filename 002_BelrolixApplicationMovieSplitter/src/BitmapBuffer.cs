@@ -145,9 +145,8 @@ namespace Belrolix.Application.MovieSplitter.Server
 		public void Send( System.IO.Stream stream )
 		{
 			buffer.WriteHeader();
-			// Length + 4 sends the 4 header bytes written by WriteHeader ahead of the encoded
-			// image.
-			stream.Write( buffer.GetBuffer(), 0, Length + 4 );
+			// The header bytes written by WriteHeader are sent ahead of the encoded image.
+			stream.Write( buffer.GetBuffer(), 0, Length + MyMemoryStream.HeadSize );
 			stream.Flush();
 		}
 	}

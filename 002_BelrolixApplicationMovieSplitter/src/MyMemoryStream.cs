@@ -16,7 +16,7 @@ namespace Belrolix.Application.MovieSplitter.Server
 		//-----------------------------------------------------
 
 		/// <summary>メモリストリームの最大長</summary>
-		const int MemStreamMaxLength = 2147483647;
+		const int MemStreamMaxLength = int.MaxValue;
 		
 		/// <summary>ストリームの先頭に確保するヘッダのサイズ</summary>
 		public const int HeadSize = 4;
@@ -390,7 +390,7 @@ namespace Belrolix.Application.MovieSplitter.Server
 			// The payload length is written little-endian into the first four bytes; for example,
 			// 300 is stored as 2C 01 00 00.
 			int length = (int)Length;
-			for (int i = 0; i < 4; i++)
+			for (int i = 0; i < HeadSize; i++)
 			{
 				_buffer[i] = (byte)(length & 0xff);
 				length >>= 8;

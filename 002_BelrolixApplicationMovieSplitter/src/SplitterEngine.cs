@@ -23,7 +23,7 @@ namespace Belrolix.Application.MovieSplitter.Server
         Capture cam = null;
         volatile bool isStart = false;
         Font numFunt = null;
-        int fontHeightRate = 3;
+        int fontHeightRate = MainData.FontHeightRate;
         MessageDelegate messageOut;
 
         public event EventHandler VideoEndingEvent;
@@ -43,7 +43,7 @@ namespace Belrolix.Application.MovieSplitter.Server
             try
             {
                 server = new MovieServer();
-                server.portNumber = 49253;
+                server.portNumber = MainData.PortNumber;
                 Out("ポート番号：" + server.portNumber);
                 server.Start();
             }
