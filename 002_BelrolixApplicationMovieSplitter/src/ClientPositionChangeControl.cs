@@ -67,11 +67,11 @@ namespace Belrolix.Application.MovieSplitter.Server
 
 					// Buttons fill rows of divCount, the smallest side whose square holds count.
 					// For example, 5 clients give divCount 3: a 3-wide grid with two rows.
-					int a = i % divCount;
-					int c = i / divCount;
+					int column = i % divCount;
+					int row = i / divCount;
 
 					b.Size = new Size( ButtonSize, ButtonSize );
-					b.Location = new Point( a * ButtonSize, c * ButtonSize );
+					b.Location = new Point( column * ButtonSize, row * ButtonSize );
 					b.Text = i.ToString();
 					b.BackColor = Color.White;
 					b.Click += new EventHandler( b_Click );

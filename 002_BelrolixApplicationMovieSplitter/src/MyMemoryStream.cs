@@ -91,16 +91,16 @@ namespace Belrolix.Application.MovieSplitter.Server
 			// The new size is at least 256 and at least double the old capacity, so a 100-byte
 			// buffer that needs 150 bytes grows to 256, and a 1000-byte buffer that needs 1500
 			// grows to 2000.
-			int num = value;
-			if (num < 256)
+			int newCapacity = value;
+			if (newCapacity < 256)
 			{
-				num = 256;
+				newCapacity = 256;
 			}
-			if (num < (_capacity * 2))
+			if (newCapacity < (_capacity * 2))
 			{
-				num = (_capacity * 2);
+				newCapacity = (_capacity * 2);
 			}
-			Capacity = num;
+			Capacity = newCapacity;
 			return true;
 		}
 
@@ -130,17 +130,17 @@ namespace Belrolix.Application.MovieSplitter.Server
 			}
 			// This clamps the move to the data that remains, so the position never passes the
 			// length and never goes backwards.
-			int count2 = _length - _position;
-			if (count2 > count)
+			int skipped = _length - _position;
+			if (skipped > count)
 			{
-				count2 = count;
+				skipped = count;
 			}
-			if (count2 < 0)
+			if (skipped < 0)
 			{
-				count2 = 0;
+				skipped = 0;
 			}
-			_position += count2;
-			return count2;
+			_position += skipped;
+			return skipped;
 		}
 
 		public override int Read(byte[] buffer, int offset, int count)
@@ -201,15 +201,15 @@ namespace Belrolix.Application.MovieSplitter.Server
 			}
 			// The value is a payload length, so the origin is added; the result is checked against
 			// the raw buffer capacity.
-			int num = _origin + ((int)value);
-			if (num > _capacity)
+			int newLength = _origin + ((int)value);
+			if (newLength > _capacity)
 			{
 				throw new Exception();
 			}
-			_length = num;
-			if (_position > num)
+			_length = newLength;
+			if (_position > newLength)
 			{
-				_position = num;
+				_position = newLength;
 			}
 		}
 
@@ -219,22 +219,22 @@ namespace Belrolix.Application.MovieSplitter.Server
 			{
 				throw new Exception();
 			}
-			int num = _position + count;
-			if (num > _length)
+			int newPos = _position + count;
+			if (newPos > _length)
 			{
 				// A write that starts past the current end leaves a gap, and the gap is zeroed
 				// unless the buffer was just reallocated, because a new array is already
 				// zero-filled.
-				bool flag = _position > _length;
-				if ((num > _capacity) && EnsureCapacity(num))
+				bool clearGap = _position > _length;
+				if ((newPos > _capacity) && EnsureCapacity(newPos))
 				{
-					flag = false;
+					clearGap = false;
 				}
-				if (flag)
+				if (clearGap)
 				{
-					Array.Clear(_buffer, _length, num - _length);
+					Array.Clear(_buffer, _length, newPos - _length);
 				}
-				_length = num;
+				_length = newPos;
 			}
 			// Small writes are copied byte by byte, from the last byte to the first, and larger
 			// ones go through Buffer.BlockCopy.
@@ -251,7 +251,7 @@ namespace Belrolix.Application.MovieSplitter.Server
 			}
 			// Length grows only when a write passes the old end; overwriting earlier bytes leaves
 			// it unchanged.
-			_position = num;
+			_position = newPos;
 		}
 
 		public override void WriteByte(byte value)

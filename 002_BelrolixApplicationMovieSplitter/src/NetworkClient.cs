@@ -152,10 +152,10 @@ namespace Belrolix.Application.MovieSplitter.Server
                 for (int i = 0; i < this.ipAddressByte.Length; i++)
                 {
                     // A positive result when this byte is larger sorts this after other.
-                    int num = this.ipAddressByte[i] - other.ipAddressByte[i];
-                    if (num != 0)
+                    int difference = this.ipAddressByte[i] - other.ipAddressByte[i];
+                    if (difference != 0)
                     {
-                        return num;  // 値が違うところを見つけた場合
+                        return difference;  // 値が違うところを見つけた場合
                     }
                 }
                 return 0; // 全部値が一緒だった場合
